@@ -33,5 +33,20 @@ namespace Cyrirel
             // it was replaced first.
             return new Window(MainPage);
         }
+
+        /// <summary>
+        /// The password-reset e-mail's link opens the app on the reset form with its token.
+        /// </summary>
+        protected override async void OnAppLinkRequestReceived(Uri uri)
+        {
+            base.OnAppLinkRequestReceived(uri);
+            var token = System.Web.HttpUtility.ParseQueryString(uri.Query)["token"];
+            if (uri.AbsolutePath.EndsWith("reset-password") && !string.IsNullOrEmpty(token))
+            {
+                var forgotPasswordPage = Handler.MauiContext.Services.GetRequiredService<ForgotPasswordPage>();
+                forgotPasswordPage.SetResetToken(token);
+                await MainPage.Navigation.PushAsync(forgotPasswordPage);
+            }
+        }
     }
 }

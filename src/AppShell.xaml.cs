@@ -49,7 +49,7 @@ namespace Cyrirel
                 Routing.RegisterRoute("ProfileViewPage", typeof(ProfileViewPage));
                 // Route names are the strings callers pass to GoToAsync; renaming one breaks those
                 // calls silently.
-                Routing.RegisterRoute("NotificationsPage", typeof(NotificationsPage));
+                Routing.RegisterRoute("NotificationsPage", typeof(NotificationsPageSimple));
                 Routing.RegisterRoute("SelfRatingPage", typeof(SelfRatingPage));
                 
                 _logger?.LogInfo("Routes registered successfully", "AppShell");

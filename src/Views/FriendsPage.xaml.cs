@@ -818,7 +818,7 @@ namespace Cyrirel.Views
             }
 
             // Subscribe to navigation message from notifications page
-            MessagingCenter.Subscribe<NotificationsPage>(this, "ShowFriendRequests", (sender) =>
+            MessagingCenter.Subscribe<NotificationsPageSimple>(this, "ShowFriendRequests", (sender) =>
             {
                 // Sender and args are unused, so nulls are passed. The early return makes this do
                 // nothing when the requests tab is already showing.
@@ -833,7 +833,7 @@ namespace Cyrirel.Views
             base.OnDisappearing();
             // Paired with the subscribe in OnAppearing, so returning to the page does not register
             // the handler twice.
-            MessagingCenter.Unsubscribe<NotificationsPage>(this, "ShowFriendRequests");
+            MessagingCenter.Unsubscribe<NotificationsPageSimple>(this, "ShowFriendRequests");
         }
 
         private async void OnSearchTextChanged(object sender, TextChangedEventArgs e)

@@ -1,4 +1,3 @@
-using Cyrirel.ViewModels;
 using System.Net.Http.Json;
 using System.Runtime;
 using System.Text.Json;
