@@ -193,14 +193,10 @@ public sealed class Phone
 
     private IEnumerable<Element> VisibleElements(Page page)
     {
-        var roots = new List<Element>();
-        if (NavigationPage.GetTitleView(page) is { } titleView)
-        {
-            roots.Add(titleView);
-        }
-
-        roots.AddRange(((IVisualTreeElement)page).GetVisualChildren().OfType<Element>());
-        return roots.SelectMany(Walk);
+        // The title bar first, then the page's content.
+        var titleView = NavigationPage.GetTitleView(page);
+        var content = ((IVisualTreeElement)page).GetVisualChildren().OfType<Element>().Where(e => e != titleView);
+        return (titleView == null ? content : content.Prepend(titleView)).SelectMany(Walk);
     }
 
     private IEnumerable<Element> Walk(Element element)
