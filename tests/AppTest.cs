@@ -32,6 +32,20 @@ public abstract class AppTest : IDisposable
     protected Phone Phone => _phone ??= Phone.Start(TextWriter.Synchronized(_phoneOutput));
 
     /// <summary>
+    /// Starts the app on a phone whose secure storage already holds these values.
+    /// </summary>
+    protected void StartWith(params (string Key, string Value)[] stored)
+    {
+        var storage = new MemorySecureStorage();
+        foreach (var (key, value) in stored)
+        {
+            storage.SetAsync(key, value).Wait();
+        }
+
+        _phone = Phone.Start(TextWriter.Synchronized(_phoneOutput), storage);
+    }
+
+    /// <summary>
     /// What the API and the phone printed (reset links, OPEN and DIAL lines).
     /// </summary>
     protected string ApiPrinted => _apiOutput.ToString();

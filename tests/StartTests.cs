@@ -1,6 +1,6 @@
-using PhoneStandIn;
 using Cyrirel.Views;
 using Microsoft.Extensions.DependencyInjection;
+using PhoneStandIn;
 using Xunit;
 
 namespace Tests;
@@ -23,6 +23,21 @@ public class StartTests : AppTest
     public void WithoutTokenTheSplashLeadsToLogin()
     {
         See("Cyrirel");
+        See("Forgot Password?");
+    }
+
+    [Fact]
+    public async Task StoredTokenLeadsToMainTabsOrDisclaimerAndRefusedTokenToLogin()
+    {
+        var (agreedId, agreedToken) = await UserAsync("Agreed Ann");
+        StartWith(("auth_token", agreedToken), ("user_id", agreedId.ToString()));
+        See("[Rate] | Profile | My Rating | Friends | Settings");
+
+        var (_, newToken) = await UserAsync("New Nina", agreed: false);
+        StartWith(("auth_token", newToken));
+        See("Important Disclaimer");
+
+        StartWith(("auth_token", "refused"));
         See("Forgot Password?");
     }
 }

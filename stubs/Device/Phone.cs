@@ -29,10 +29,16 @@ public sealed class Phone
     private Application _app = null!;
     private IServiceProvider _services = null!;
 
-    private Phone(TextWriter output)
+    private Phone(TextWriter output, MemorySecureStorage storage)
     {
         _output = output;
+        Storage = storage;
     }
+
+    /// <summary>
+    /// The phone's secure storage; it outlives the app, so a restart finds what was stored.
+    /// </summary>
+    public MemorySecureStorage Storage { get; }
 
     /// <summary>
     /// The app's container, as the app itself sees it.
@@ -47,9 +53,9 @@ public sealed class Phone
     /// <summary>
     /// Starts the app: the main thread, the platform's services, the application and its window.
     /// </summary>
-    public static Phone Start(TextWriter output)
+    public static Phone Start(TextWriter output, MemorySecureStorage? storage = null)
     {
-        var phone = new Phone(output);
+        var phone = new Phone(output, storage ?? new MemorySecureStorage());
         DispatcherProvider.SetCurrent(MainThreadLoop.Instance);
         MainThreadLoop.Instance.Unhandled = ex => phone.Print($"EXCEPTION {ex.GetType().Name}: {ex.Message}");
         MainThreadLoop.Instance.Invoke(phone.Boot);
@@ -61,7 +67,7 @@ public sealed class Phone
         var launcher = new PrintingLauncher(Print);
         var mauiApp = MauiProgram.CreateMauiApp(builder =>
         {
-            builder.Services.AddSingleton<ISecureStorage>(new MemorySecureStorage());
+            builder.Services.AddSingleton<ISecureStorage>(Storage);
             builder.Services.AddSingleton<ILauncher>(launcher);
             builder.Services.AddSingleton<IPhoneDialer>(launcher);
             builder.Services.AddSingleton<IDeviceInfo>(new AndroidPhoneInfo());

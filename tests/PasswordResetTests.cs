@@ -1,0 +1,49 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Tests;
+
+public class PasswordResetTests : AppTest
+{
+    [Fact]
+    public async Task EmailedLinkOpensResetFormAndOnlyTheNewPasswordLogsIn()
+    {
+        await UserAsync("Rob Reset");
+        See("Forgot Password?");
+        Phone.Tap("Forgot Password?");
+        See("Send Reset Link");
+        Phone.Tap("Send Reset Link");
+        Answer("Please enter your email address");
+        Phone.Type("EmailEntry", "not an email");
+        Phone.Tap("Send Reset Link");
+        Answer("Please enter a valid email address");
+        Phone.Type("EmailEntry", EmailOf("Rob Reset"));
+        Phone.Tap("Send Reset Link");
+        See("Check your email!");
+
+        var link = Regex.Match(ApiPrinted, @"http\S+reset-password\?token=\w+").Value;
+        Phone.Link(link);
+        See("Create New Password");
+        Phone.Type("NewPasswordEntry", "N3wSecret!");
+        Phone.Type("ConfirmPasswordEntry", "N3wSecret!");
+        Phone.Tap("ResetPasswordButton");
+        Answer("Your password has been reset successfully!");
+        See("Don't have an account?");
+
+        LogIn("Rob Reset", "Passw0rd!", "Invalid email or password");
+        Phone.Answer("OK");
+        Phone.Type("PasswordEntry", "N3wSecret!");
+        Phone.Tap("LoginButton");
+        See("[Rate] | Profile");
+
+        // The link is spent.
+        StartWith();
+        See("Forgot Password?");
+        Phone.Link(link);
+        See("Create New Password");
+        Phone.Type("NewPasswordEntry", "Other0ne!");
+        Phone.Type("ConfirmPasswordEntry", "Other0ne!");
+        Phone.Tap("ResetPasswordButton");
+        Answer("The link may have expired");
+    }
+}
