@@ -64,6 +64,19 @@ public abstract class AppTest : IDisposable
     protected void NotSee(string text) => Assert.DoesNotContain(text, Phone.Screen());
 
     /// <summary>
+    /// Waits until the text has left the screen.
+    /// </summary>
+    protected void Gone(string text)
+    {
+        for (var tries = 0; tries < 200 && Phone.Screen().Contains(text); tries++)
+        {
+            Thread.Sleep(50);
+        }
+
+        NotSee(text);
+    }
+
+    /// <summary>
     /// Waits for a dialog holding text, then answers it.
     /// </summary>
     protected string Answer(string text, string? answer = "OK")

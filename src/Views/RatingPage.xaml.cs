@@ -324,6 +324,7 @@ namespace Cyrirel.Views
                         // The button switches to "Request Sent" as soon as the post returns a
                         // non-null result.
                         _currentProfile.HasPendingFriendRequest = true;
+                        _currentProfile.FriendRequestId = ((JsonElement)result).GetProperty("id").GetInt32();
                         _currentProfile.FriendRequestDirection = "sent";
                         UpdateFollowButton();
                     }
