@@ -413,7 +413,7 @@ public partial class MyRatingPageFlexible : ContentPage
                 {
                     matchingCategories++;
                 }
-                else if (diff > 0.5)
+                else if (diff > 0)
                 {
                     selfHigherCategories++;
                 }

@@ -262,6 +262,11 @@ public sealed class Phone
             _ => element.GetType().Name
         };
 
+    /// <summary>
+    /// Reads something off the current page on the main thread, for what text does not show.
+    /// </summary>
+    public T Read<T>(Func<Page, T> read) => _loop.Invoke(() => read(CurrentPage(out _)));
+
     // ----- what the user does -----
 
     public void Type(string name, string text) => _loop.Invoke(() => Find<InputView>(name).Text = text);
