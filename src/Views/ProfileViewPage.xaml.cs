@@ -166,6 +166,9 @@ public partial class ProfileViewPage : ContentPage
                     
                     // Rate button
                     RateButton.IsVisible = !_profile.HasRated;
+
+                    // The Has* and *Url bindings read the profile that has just arrived.
+                    OnPropertyChanged(string.Empty);
                 });
                 
                 // Load rating summary

@@ -319,24 +319,34 @@ public sealed class Phone
     {
         var page = CurrentPage(out _);
         var names = NamesOf(page);
-        var candidates = VisibleElements(page)
+        var actions = VisibleElements(page)
             .SelectMany(e => e is Label { FormattedText: { } text } ? text.Spans.Cast<Element>().Prepend(e) : new[] { e })
             .Where(e => names.GetValueOrDefault(e) == what || TapText(e) == what)
+            .Select(TapActionOf)
+            .OfType<Action>()
             .ToList();
-        if (candidates.Count < number)
+        if (actions.Count < number)
         {
             throw new InvalidOperationException($"nothing to tap: {what}");
         }
 
-        var target = candidates[number - 1];
-        if (target is Button button)
-        {
-            if (button.IsEnabled)
-            {
-                ((IButton)button).Clicked();
-            }
+        actions[number - 1]();
+    });
 
-            return;
+    /// <summary>
+    /// What tapping the element does, or null when it does not react to a tap.
+    /// </summary>
+    private static Action? TapActionOf(Element target)
+    {
+        switch (target)
+        {
+            case RefreshView refresh:
+                return () => refresh.IsRefreshing = true; // a pull on a refresh view
+            case Button button:
+                return () =>
+                {
+                    if (button.IsEnabled) ((IButton)button).Clicked();
+                };
         }
 
         for (var element = target; element != null; element = element.Parent)
@@ -345,13 +355,13 @@ public sealed class Phone
             var tap = recognizers?.OfType<TapGestureRecognizer>().FirstOrDefault();
             if (tap != null)
             {
-                SendTapped.Invoke(tap, new object?[] { element as View ?? target.Parent as View, null });
-                return;
+                var sender = element as View ?? target.Parent as View;
+                return () => SendTapped.Invoke(tap, new object?[] { sender, null });
             }
         }
 
-        throw new InvalidOperationException($"{what} cannot be tapped");
-    });
+        return null;
+    }
 
     private static string? TapText(Element element) => element switch
     {

@@ -1,0 +1,68 @@
+using Xunit;
+
+namespace Tests;
+
+public class FriendsTests : AppTest
+{
+    [Fact]
+    public async Task FriendsRequestsAndFindWorkThroughTheirButtons()
+    {
+        var (meId, meToken) = await UserAsync("Max Me");
+        var (franId, franToken) = await UserAsync("Fran Friend", instagram: "fran.gram", phone: "+15550100");
+        await AsAsync(meToken, HttpMethod.Post, "friendrequest", new { receiverId = franId });
+        var franRequest = Store.FriendRequests.Single().Id;
+        await AsAsync(franToken, HttpMethod.Put, $"friendrequest/{franRequest}", new { status = true });
+        var (_, rickToken) = await UserAsync("Rick Received");
+        await AsAsync(rickToken, HttpMethod.Post, "friendrequest", new { receiverId = meId });
+        var (saraId, _) = await UserAsync("Sara Sent");
+        await AsAsync(meToken, HttpMethod.Post, "friendrequest", new { receiverId = saraId });
+        var (noraId, _) = await UserAsync("Nora Nobody");
+
+        LogIn("Max Me");
+        Phone.Tab("Friends");
+        See("Fran Friend\n30 years old, Female\n📱\n📞\n(Remove Friend)");
+        Phone.Tap("📱");
+        Phone.Tap("📞");
+        Assert.True(SpinUntil(() => PhonePrinted.Contains("DIAL +15550100")));
+        Assert.Contains("OPEN https://instagram.com/fran.gram", PhonePrinted);
+
+        Phone.Tap("Requests");
+        See("Rick Received\n30 years old, Female\n(Accept)\nSara Sent\n30 years old, Female\n(Cancel Request)");
+        Phone.Tap("Accept");
+        See("Sara Sent");
+        Gone("Rick Received");
+        Phone.Tap("Cancel Request");
+        See("No pending requests");
+        Assert.DoesNotContain(Store.FriendRequests, r => r.ReceiverId == saraId);
+
+        Phone.Tap("Find Friends");
+        Phone.Type("SearchBar", "No");
+        See("Enter 1 more character to search");
+        Phone.Type("SearchBar", "nor");
+        See("Found 1 user");
+        See("Nora Nobody\n30 years old, Female\n(Send Request)");
+        Phone.Tap("Send Request");
+        Assert.True(SpinUntil(() => Store.FriendRequests.Any(r => r.SenderId == meId && r.ReceiverId == noraId)));
+        Phone.Type("SearchBar", "nora");
+        See("Nora Nobody\n30 years old, Female\n(Request Sent)");
+        Phone.Tap("Nora Nobody");
+        Answer("Age: 30\nGender: Female\nBio: Bio of Nora Nobody", "Close");
+
+        Phone.Tap("Friends");
+        See("Rick Received");
+        Phone.Tap("Remove Friend");
+        Gone("Fran Friend");
+        See("Rick Received\n30 years old, Female\n(Remove Friend)");
+        Assert.False(Store.AreFriends(meId, franId));
+
+        Phone.Tap("Rick Received");
+        See("Location");
+        Phone.Back();
+        See("Find Friends");
+        Store.FriendRequests.Clear();
+        Phone.Tap("FriendsRefreshView");
+        See("No friends yet");
+    }
+
+    private static bool SpinUntil(Func<bool> condition) => SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10));
+}
