@@ -1,0 +1,48 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Xunit;
+
+namespace Tests;
+
+public class NotificationsTests : AppTest
+{
+    [Fact]
+    public async Task UnreadAreHighlightedAndTappingMarksReadAndShowsTheText()
+    {
+        var (meId, meToken) = await UserAsync("Nat Notified");
+        var (_, annToken) = await UserAsync("Ann Asker");
+        await AsAsync(annToken, HttpMethod.Post, "friendrequest", new { receiverId = meId });
+        await RateAsync(annToken, meId, 5, 5, 5, 5);
+        LogIn("Nat Notified");
+        Phone.Tab("Settings");
+        See("(Notifications)\n2\n");
+        Phone.Tap("Notifications");
+        See("New rating\njust now\nSomeone just rated you! See how you compare.\nNew friend request\njust now\nAnn Asker sent you a friend request");
+        Assert.Equal(2, UnreadFrames());
+
+        Phone.Tap("New friend request");
+        Answer("ALERT New friend request: Ann Asker sent you a friend request");
+        Assert.True(Store.Notifications.Single(n => n.Type == "friend_request_received").IsRead);
+        Assert.Equal(1, UnreadFrames());
+
+        Phone.Back();
+        See("(Seed Test Data)");
+        See("(Notifications)\n1\n");
+        _ = meToken;
+    }
+
+    [Fact]
+    public async Task WithoutNotificationsTheEmptyStateShows()
+    {
+        await UserAsync("Ned Nothing");
+        LogIn("Ned Nothing", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
+        Phone.Tab("Settings");
+        Phone.Tap("Notifications");
+        See("No notifications yet");
+    }
+
+    private int UnreadFrames() => Phone.Read(page =>
+        ((VerticalStackLayout)page.FindByName("NotificationsContainer")).Children.OfType<Frame>()
+            .Count(f => f.BackgroundColor.Equals(Color.FromArgb("#F0E6FF"))));
+}
