@@ -64,5 +64,38 @@ public class FriendsTests : AppTest
         See("No friends yet");
     }
 
+    [Fact]
+    public async Task SearchHintsCountCharactersAndButtonsFollowTheRelationship()
+    {
+        var (meId, meToken) = await UserAsync("Sol Searcher");
+        var (friendId, friendToken) = await UserAsync("Sam Friend");
+        await AsAsync(meToken, HttpMethod.Post, "friendrequest", new { receiverId = friendId });
+        await AsAsync(friendToken, HttpMethod.Put, $"friendrequest/{Store.FriendRequests.Single().Id}", new { status = true });
+        var (sentId, _) = await UserAsync("Sam Sent");
+        await AsAsync(meToken, HttpMethod.Post, "friendrequest", new { receiverId = sentId });
+        var (_, askerToken) = await UserAsync("Sam Asker");
+        await AsAsync(askerToken, HttpMethod.Post, "friendrequest", new { receiverId = meId });
+        await UserAsync("Sam Stranger");
+
+        LogIn("Sol Searcher");
+        Phone.Tab("Friends");
+        Phone.Tap("Find Friends");
+        See("Enter at least 3 characters to search");
+        Phone.Type("SearchBar", "s");
+        See("Enter 2 more characters to search");
+        Phone.Type("SearchBar", "sa");
+        See("Enter 1 more character to search");
+        Phone.Type("SearchBar", "zzz");
+        See("No users found with that name");
+        Phone.Type("SearchBar", "sam");
+        See("Found 4 users");
+        See("Sam Friend\n30 years old, Female\n(Already Friends)");
+        See("Sam Sent\n30 years old, Female\n(Request Sent)");
+        See("Sam Asker\n30 years old, Female\n(Respond to Request)");
+        See("Sam Stranger\n30 years old, Female\n(Send Request)");
+        Phone.Type("SearchBar", "");
+        See("Enter at least 3 characters to search");
+    }
+
     private static bool SpinUntil(Func<bool> condition) => SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10));
 }

@@ -42,6 +42,28 @@ public class NotificationsTests : AppTest
         See("No notifications yet");
     }
 
+    [Fact]
+    public async Task TimesAreShownRelativeToNowUpToAWeek()
+    {
+        var (meId, _) = await UserAsync("Tim Times");
+        var ages = new[] { TimeSpan.FromSeconds(20), TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(90), TimeSpan.FromDays(3.5), TimeSpan.FromDays(10) };
+        foreach (var age in ages)
+        {
+            Store.Notify(meId, "admin", $"Aged {age.TotalMinutes}", "Hello");
+            Store.Notifications.Last().CreatedAt = DateTime.UtcNow - age;
+        }
+
+        LogIn("Tim Times", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
+        Phone.Tab("Settings");
+        Phone.Tap("Notifications");
+        See("just now\nHello\n");
+        See("5m ago\nHello\n");
+        See("1h ago\nHello\n");
+        See("3d ago\nHello\n");
+        See((DateTime.UtcNow - ages[4]).ToLocalTime().ToString("MMM d") + "\nHello\n");
+    }
+
     private int UnreadFrames() => Phone.Read(page =>
         ((VerticalStackLayout)page.FindByName("NotificationsContainer")).Children.OfType<Frame>()
             .Count(f => f.BackgroundColor.Equals(Color.FromArgb("#F0E6FF"))));

@@ -46,4 +46,26 @@ public class PasswordResetTests : AppTest
         Phone.Tap("ResetPasswordButton");
         Answer("The link may have expired");
     }
+
+    [Fact]
+    public void ResetFormChecksFieldsStrengthAndMatchBeforeSending()
+    {
+        See("Forgot Password?");
+        Phone.Link("http://localhost:5183/reset-password?token=unknown");
+        See("Create New Password");
+        Phone.Tap("ResetPasswordButton");
+        Answer("Please fill in all fields");
+        Phone.Type("NewPasswordEntry", "Short1!");
+        Phone.Type("ConfirmPasswordEntry", "Other1!");
+        See("Passwords do not match");
+        Phone.Tap("ResetPasswordButton");
+        Answer("Password must be at least 8 characters");
+        Phone.Type("NewPasswordEntry", "Longer1!x");
+        Phone.Tap("ResetPasswordButton");
+        Answer("ALERT Error: Passwords do not match");
+        Phone.Type("ConfirmPasswordEntry", "Longer1!x");
+        See("Passwords match ✓");
+        Phone.Tap("ResetPasswordButton");
+        Answer("The link may have expired");
+    }
 }

@@ -128,4 +128,47 @@ public class RateTests : AppTest
         Phone.Tap("bell.svg");
         See("Rate | Profile | My Rating | Friends | [Settings]");
     }
+
+    [Fact]
+    public async Task FacesFollowTheSliderAndAHigherRatingShowsAPlusDifference()
+    {
+        var (_, token) = await UserAsync("Fay Faces");
+        await UserAsync("Ray Rater");
+        await RateAsync(token, Store.Users[1].Id, 1, 1, 1, 1);
+        LogIn("Ray Rater");
+        See("Fay Faces");
+        Phone.Slide(1, 1);
+        Phone.Slide(2, 4);
+        Phone.Slide(3, 6.4);
+        Phone.Slide(4, 7.6);
+        See("💇 Hair\n1\n😢");
+        See("😍 Looks\n4\n😔");
+        See("👔 Clothing\n6\n😊");
+        See("🚶 Posture\n8\n😄");
+
+        var (_, otherToken) = await UserAsync("Low Lee");
+        await RateAsync(otherToken, Store.Users[0].Id, 1, 1, 1, 1);
+        Phone.Slide(1, 5);
+        Phone.Slide(2, 5);
+        Phone.Slide(3, 5);
+        Phone.Slide(4, 5);
+        Phone.Tap("Submit Rating");
+        See("Overall Average\n3.0\nYour Average\n5.0\nDifference\n+2.0");
+    }
+
+    [Fact]
+    public async Task UnreadCountsOverNinetyNineShowAsNinetyNinePlus()
+    {
+        var (meId, _) = await UserAsync("Busy Bee");
+        await UserAsync("Some One");
+        for (var i = 0; i < 120; i++)
+        {
+            Store.Notify(meId, "admin", $"Note {i}", "Hello");
+        }
+
+        LogIn("Busy Bee");
+        See("Rate User\n99+\n");
+        Phone.Tab("Settings");
+        See("(Notifications)\n9+\n");
+    }
 }

@@ -46,4 +46,46 @@ public class RegisterTests : AppTest
         Assert.False(user.HasAgreedToDisclaimer);
         Assert.Equal(user.Id.ToString(), Phone.Storage.GetAsync("user_id").Result);
     }
+
+    [Fact]
+    public async Task FormRulesAndTheApisRefusalsAreShownAsThePageWordsThem()
+    {
+        await UserAsync("Taken Tom");
+        OpenRegisterForm();
+        var year = DateTime.Now.Year;
+        Phone.Pick("YearPicker", (year - 18).ToString());
+        Phone.Pick("YearPicker", (year - 100).ToString());
+        Assert.Throws<InvalidOperationException>(() => Phone.Pick("YearPicker", (year - 17).ToString()));
+        Phone.Pick("StatePicker", "Texas");
+        Phone.Pick("CityPicker", "El Paso");
+        Phone.Pick("StatePicker", "Utah");
+        See("[CityPicker] - (3 choices)");
+        Assert.Throws<InvalidOperationException>(() => Phone.Pick("CityPicker", "El Paso"));
+
+        Phone.Tap("▼");
+        See("[InstagramEntry]");
+        Phone.Tap("▲");
+        Gone("[InstagramEntry]");
+
+        Phone.Tap("RegisterButton");
+        Answer("Please fill all required fields");
+
+        FillForm("Weak Will", password: "abcdefg1!", confirm: "abcdefg1!");
+        Phone.Tap("RegisterButton");
+        Answer("Password must be at least 8 characters with 1 uppercase letter, 1 number, and 1 special character");
+
+        FillForm("Mis Match", password: "Passw0rd!", confirm: "Passw0rd?");
+        See("Passwords do not match");
+        Phone.Tap("RegisterButton");
+        Answer("ALERT Error: Passwords do not match");
+
+        FillForm("Bad Invite", invite: "nope");
+        Phone.Tap("RegisterButton");
+        Answer("ALERT Registration Error: Invalid invite code");
+
+        FillForm("Taken Tom");
+        Phone.Tap("RegisterButton");
+        Answer("ALERT Registration Error: Email is already registered");
+        Assert.Single(Store.Users);
+    }
 }

@@ -1,0 +1,53 @@
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// The API client answers null for 401 and 404 and throws for other failures; the pages rely on it.
+/// </summary>
+public class ApiFailureTests : AppTest
+{
+    [Fact]
+    public async Task AFailedMarkAsReadLeavesTheEntryUnreadWithoutDialog()
+    {
+        var (meId, _) = await UserAsync("Una Unread");
+        Store.Notify(meId, "admin", "Gone soon", "Hello");
+        LogIn("Una Unread", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
+        Phone.Tab("Settings");
+        Phone.Tap("Notifications");
+        See("Gone soon");
+        Store.Notifications.Clear();
+        Phone.Tap("Gone soon");
+        Thread.Sleep(1000);
+        Assert.Null(Phone.Dialog);
+        See("Gone soon");
+    }
+
+    [Fact]
+    public async Task AnUnreachableServerOffersARetryOnTheFriendsPage()
+    {
+        await UserAsync("Carl Connect");
+        LogIn("Carl Connect", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
+        Phone.Tab("Friends");
+        See("No friends yet");
+        await Api.StopAsync();
+        Phone.Tap("Requests");
+        Answer("Unable to connect to the server. Would you like to try again?", "Cancel");
+        See("(Requests)");
+    }
+
+    [Fact]
+    public async Task ARefusedFriendAnswerIsReportedOnTheRatePage()
+    {
+        var (_, annToken) = await UserAsync("Ann Asks");
+        var (meId, _) = await UserAsync("Moe Me");
+        await AsAsync(annToken, HttpMethod.Post, "friendrequest", new { receiverId = meId });
+        LogIn("Moe Me");
+        See("(Accept Request)");
+        Store.FriendRequests.Single().Status = "Rejected";
+        Phone.Tap("Accept Request");
+        Answer("Failed to update friend status");
+    }
+}
