@@ -26,7 +26,7 @@ public class RegisterTests : AppTest
     }
 
     [Fact]
-    public void RegisteringLeadsToTheDisclaimerWithTheUserStored()
+    public async Task RegisteringLeadsToTheDisclaimerWithTheUserStored()
     {
         OpenRegisterForm();
         See("[YearPicker] - (83 choices)");
@@ -44,7 +44,7 @@ public class RegisterTests : AppTest
         Assert.Equal(("Rita Register", 1990, "Oregon", "Eugene", "rita.gram"), (user.Name, user.YearOfBirth, user.State, user.City, user.Instagram));
         Assert.Equal(44.0521, user.Latitude, 3);
         Assert.False(user.HasAgreedToDisclaimer);
-        Assert.Equal(user.Id.ToString(), Phone.Storage.GetAsync("user_id").Result);
+        Assert.Equal(user.Id.ToString(), await Phone.Storage.GetAsync("user_id"));
     }
 
     [Fact]
