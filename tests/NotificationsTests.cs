@@ -9,7 +9,7 @@ public class NotificationsTests : AppTest
     [Fact]
     public async Task UnreadAreHighlightedAndTappingMarksReadAndShowsTheText()
     {
-        var (meId, meToken) = await UserAsync("Nat Notified");
+        var (meId, _) = await UserAsync("Nat Notified");
         var (_, annToken) = await UserAsync("Ann Asker");
         await AsAsync(annToken, HttpMethod.Post, "friendrequest", new { receiverId = meId });
         await RateAsync(annToken, meId, 5, 5, 5, 5);
@@ -28,7 +28,6 @@ public class NotificationsTests : AppTest
         Phone.Back();
         See("(Seed Test Data)");
         See("(Notifications)\n1\n");
-        _ = meToken;
     }
 
     [Fact]

@@ -22,11 +22,7 @@ public class PasswordResetTests : AppTest
         See("Check your email!");
 
         var link = Regex.Match(ApiPrinted, @"http\S+reset-password\?token=\w+").Value;
-        Phone.Link(link);
-        See("Create New Password");
-        Phone.Type("NewPasswordEntry", "N3wSecret!");
-        Phone.Type("ConfirmPasswordEntry", "N3wSecret!");
-        Phone.Tap("ResetPasswordButton");
+        ResetThroughLink(link, "N3wSecret!");
         Answer("Your password has been reset successfully!");
         See("Don't have an account?");
 
@@ -39,12 +35,17 @@ public class PasswordResetTests : AppTest
         // The link is spent.
         StartWith();
         See("Forgot Password?");
+        ResetThroughLink(link, "Other0ne!");
+        Answer("The link may have expired");
+    }
+
+    private void ResetThroughLink(string link, string password)
+    {
         Phone.Link(link);
         See("Create New Password");
-        Phone.Type("NewPasswordEntry", "Other0ne!");
-        Phone.Type("ConfirmPasswordEntry", "Other0ne!");
+        Phone.Type("NewPasswordEntry", password);
+        Phone.Type("ConfirmPasswordEntry", password);
         Phone.Tap("ResetPasswordButton");
-        Answer("The link may have expired");
     }
 
     [Fact]

@@ -75,7 +75,7 @@ public class RateTests : AppTest
     [Fact]
     public async Task FollowSendsAndCancelsARequestAndAcceptsAReceivedOne()
     {
-        var (fayId, fayToken) = await UserAsync("Fay Follow");
+        var (fayId, _) = await UserAsync("Fay Follow");
         var (_, gusToken) = await UserAsync("Gus Greeter");
         var (meId, _) = await UserAsync("Me Follower");
         await AsAsync(gusToken, HttpMethod.Post, "friendrequest", new { receiverId = meId });
@@ -98,7 +98,6 @@ public class RateTests : AppTest
         See("(Friends)");
         Assert.True(Store.AreFriends(meId, Store.Users[1].Id));
         Assert.Contains(Store.Notifications, n => n.Type == "friend_request_accepted");
-        _ = fayToken;
     }
 
     [Fact]
