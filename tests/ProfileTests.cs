@@ -59,8 +59,14 @@ public class ProfileTests : AppTest
         Assert.True(photos[1].IsPrimary);
         Assert.False(photos[0].IsPrimary);
 
-        Thread.Sleep(1000); // the page reloads the profile after the alert
-        Phone.Tap("Manage Photos");
+        // The page reloads the profile after the alert; the button is back once it has.
+        Thread.Sleep(1000);
+        See("(Manage Photos)");
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            try { Phone.Tap("Manage Photos"); return true; }
+            catch (InvalidOperationException) { return false; }
+        }, 10_000));
         Answer("SHEET Manage Photos", "Delete Photo");
         Answer("Photo 2 (Primary)", "Photo 2 (Primary)");
         Answer("This is your primary photo.", "Delete");
