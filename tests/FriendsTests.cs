@@ -36,6 +36,7 @@ public class FriendsTests : AppTest
         Assert.DoesNotContain(Store.FriendRequests, r => r.ReceiverId == saraId);
 
         Phone.Tap("Find Friends");
+        See("Search for friends");
         Phone.Type("SearchBar", "No");
         See("Enter 1 more character to search");
         Phone.Type("SearchBar", "nor");
@@ -80,6 +81,7 @@ public class FriendsTests : AppTest
         LogIn("Sol Searcher");
         Phone.Tab("Friends");
         Phone.Tap("Find Friends");
+        See("Search for friends");
         See("Enter at least 3 characters to search");
         Phone.Type("SearchBar", "s");
         See("Enter 2 more characters to search");
