@@ -55,7 +55,8 @@ public class MyRatingTests : AppTest
     public async Task WithoutRatingsTheNoVibesFrameShows()
     {
         await RatedUserAsync("Nia None", new[] { 5, 5, 5, 5 });
-        LogIn("Nia None");
+        LogIn("Nia None", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
         Phone.Tab("My Rating");
         See("🤷 No Vibes Yet!");
         NotSee("🔍 Self vs Others");

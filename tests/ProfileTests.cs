@@ -9,7 +9,8 @@ public class ProfileTests : AppTest
     {
         var (_, token) = await UserAsync("Pat Profile", instagram: "pat.gram");
         await SelfRateAsync(token, 7, 6, 5, 4);
-        LogIn("Pat Profile");
+        LogIn("Pat Profile", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
         Phone.Tab("Profile");
         See("[NameEntry] Pat Profile");
         See("[EmailEntry] pat.profile@example.com");
@@ -48,7 +49,8 @@ public class ProfileTests : AppTest
             await AsAsync(token, HttpMethod.Post, "profile/me/photos", new { PhotoBase64 = $"data:image/png;base64,{data}", IsPrimary = false });
         }
 
-        LogIn("Phil Photo");
+        LogIn("Phil Photo", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
         Phone.Tab("Profile");
         See("(Manage Photos)");
         Phone.Tap("Manage Photos");

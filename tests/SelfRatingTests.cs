@@ -41,7 +41,8 @@ public class SelfRatingTests : AppTest
     {
         var (_, token) = await UserAsync("Una Update");
         await SelfRateAsync(token, 7, 6, 5, 4);
-        LogIn("Una Update");
+        LogIn("Una Update", arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
         Phone.Tab("Profile");
         See("Last updated:");
         Phone.Tap("Update");
