@@ -80,6 +80,7 @@ public class FriendsTests : AppTest
 
         LogIn("Sol Searcher");
         Phone.Tab("Friends");
+        See("(Remove Friend)");
         Phone.Tap("Find Friends");
         See("Search for friends");
         See("Enter at least 3 characters to search");

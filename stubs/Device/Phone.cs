@@ -57,6 +57,7 @@ public sealed class Phone
     {
         var phone = new Phone(output, storage ?? new MemorySecureStorage());
         DispatcherProvider.SetCurrent(MainThreadLoop.Instance);
+        MainThreadLoop.Instance.Renew();
         MainThreadLoop.Instance.Unhandled = ex => phone.Print($"EXCEPTION {ex.GetType().Name}: {ex.Message}");
         MainThreadLoop.Instance.Invoke(phone.Boot);
         return phone;

@@ -20,6 +20,7 @@ public sealed class MainThreadLoop : IDispatcher, IDispatcherProvider
     public static readonly MainThreadLoop Instance = new();
     private readonly BlockingCollection<Action> _queue = new();
     private readonly Thread _thread;
+    private LoopContext? _context;
 
     private MainThreadLoop()
     {
@@ -71,9 +72,15 @@ public sealed class MainThreadLoop : IDispatcher, IDispatcherProvider
 
     public void Invoke(Action work) => Invoke(() => { work(); return true; });
 
+    /// <summary>
+    /// Gives the main thread a fresh context for a new app. What an earlier app's awaits post to
+    /// the old one is dropped, so a closed app cannot reach the new one through Application.Current.
+    /// </summary>
+    public void Renew() => Invoke(() => SynchronizationContext.SetSynchronizationContext(_context = new LoopContext(this)));
+
     private void Run()
     {
-        SynchronizationContext.SetSynchronizationContext(new LoopContext(this));
+        SynchronizationContext.SetSynchronizationContext(_context = new LoopContext(this));
         foreach (var action in _queue.GetConsumingEnumerable())
         {
             try { action(); }
@@ -83,7 +90,10 @@ public sealed class MainThreadLoop : IDispatcher, IDispatcherProvider
 
     private sealed class LoopContext(MainThreadLoop loop) : SynchronizationContext
     {
-        public override void Post(SendOrPostCallback callback, object? state) => loop.Dispatch(() => callback(state));
+        public override void Post(SendOrPostCallback callback, object? state) => loop.Dispatch(() =>
+        {
+            if (loop._context == this) callback(state);
+        });
 
         public override void Send(SendOrPostCallback callback, object? state) => loop.Invoke(() => callback(state));
 
