@@ -12,8 +12,7 @@ public class ApiFailureTests : AppTest
     {
         var (meId, _) = await UserAsync("Una Unread");
         Store.Notify(meId, "admin", "Gone soon", "Hello");
-        LogIn("Una Unread", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Una Unread");
         Phone.Tab("Settings");
         Phone.Tap("Notifications");
         See("Gone soon");
@@ -28,8 +27,7 @@ public class ApiFailureTests : AppTest
     public async Task AnUnreachableServerOffersARetryOnTheFriendsPage()
     {
         await UserAsync("Carl Connect");
-        LogIn("Carl Connect", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Carl Connect");
         Phone.Tab("Friends");
         See("No friends yet");
         await Api.StopAsync();

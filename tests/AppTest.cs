@@ -136,4 +136,13 @@ public abstract class AppTest : IDisposable
         Phone.Tap("LoginButton");
         See(arrival);
     }
+
+    /// <summary>
+    /// Logs in a user with nobody left to rate, and answers the Rate tab's end-of-list alert.
+    /// </summary>
+    protected void LogInAlone(string name)
+    {
+        LogIn(name, arrival: "That's all folks!");
+        Answer("All caught up!", "Got it!");
+    }
 }

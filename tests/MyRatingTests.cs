@@ -55,8 +55,7 @@ public class MyRatingTests : AppTest
     public async Task WithoutRatingsTheNoVibesFrameShows()
     {
         await RatedUserAsync("Nia None", new[] { 5, 5, 5, 5 });
-        LogIn("Nia None", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Nia None");
         Phone.Tab("My Rating");
         See("🤷 No Vibes Yet!");
         NotSee("🔍 Self vs Others");

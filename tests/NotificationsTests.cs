@@ -34,8 +34,7 @@ public class NotificationsTests : AppTest
     public async Task WithoutNotificationsTheEmptyStateShows()
     {
         await UserAsync("Ned Nothing");
-        LogIn("Ned Nothing", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Ned Nothing");
         Phone.Tab("Settings");
         Phone.Tap("Notifications");
         See("No notifications yet");
@@ -52,8 +51,7 @@ public class NotificationsTests : AppTest
             Store.Notifications.Last().CreatedAt = DateTime.UtcNow - age;
         }
 
-        LogIn("Tim Times", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Tim Times");
         Phone.Tab("Settings");
         Phone.Tap("Notifications");
         See("just now\nHello\n");

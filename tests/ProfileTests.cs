@@ -9,8 +9,7 @@ public class ProfileTests : AppTest
     {
         var (_, token) = await UserAsync("Pat Profile", instagram: "pat.gram");
         await SelfRateAsync(token, 7, 6, 5, 4);
-        LogIn("Pat Profile", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Pat Profile");
         Phone.Tab("Profile");
         See("[NameEntry] Pat Profile");
         See("[EmailEntry] pat.profile@example.com");
@@ -49,8 +48,7 @@ public class ProfileTests : AppTest
             await AsAsync(token, HttpMethod.Post, "profile/me/photos", new { PhotoBase64 = $"data:image/png;base64,{data}", IsPrimary = false });
         }
 
-        LogIn("Phil Photo", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Phil Photo");
         Phone.Tab("Profile");
         See("(Manage Photos)");
         Phone.Tap("Manage Photos");
@@ -80,8 +78,7 @@ public class ProfileTests : AppTest
     public async Task TakingAPhotoWithoutACameraShowsThePagesError()
     {
         await UserAsync("Cam Less");
-        LogIn("Cam Less", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Cam Less");
         Phone.Tab("Profile");
         See("(Add Photo)");
         Phone.Tap("Add Photo");

@@ -41,8 +41,7 @@ public class SelfRatingTests : AppTest
     {
         var (_, token) = await UserAsync("Una Update");
         await SelfRateAsync(token, 7, 6, 5, 4);
-        LogIn("Una Update", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Una Update");
         Phone.Tab("Profile");
         See("Last updated:");
         Phone.Tap("Update");

@@ -8,8 +8,7 @@ public class SettingsTests : AppTest
     public async Task SeedCheckAndClearTestDataThenLogout()
     {
         await UserAsync("Stan Settings");
-        LogIn("Stan Settings", arrival: "That's all folks!");
-        Answer("All caught up!", "Got it!");
+        LogInAlone("Stan Settings");
         Phone.Tab("Settings");
         See("(Seed Test Data)");
         NotSee("Settings\n(Notifications)\n0");
