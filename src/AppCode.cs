@@ -45,7 +45,9 @@ namespace Cyrirel
             {
                 var forgotPasswordPage = Handler.MauiContext.Services.GetRequiredService<ForgotPasswordPage>();
                 forgotPasswordPage.SetResetToken(token);
-                await MainPage.Navigation.PushAsync(forgotPasswordPage);
+                // Signed in, MainPage is the tabs; each tab is a NavigationPage that can push.
+                var navigation = MainPage is TabbedPage tabs ? tabs.CurrentPage.Navigation : MainPage.Navigation;
+                await navigation.PushAsync(forgotPasswordPage);
             }
         }
     }

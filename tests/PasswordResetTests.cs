@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -30,6 +31,13 @@ public class PasswordResetTests : AppTest
         Phone.Answer("OK");
         Phone.Type("PasswordEntry", "N3wSecret!");
         Phone.Tap("LoginButton");
+        See("That's all folks!");
+        Answer("All caught up!", "Got it!");
+
+        // Opened while signed in, the link pushes the form onto the current tab.
+        await Http.PostAsJsonAsync("auth/forgot-password", new { Email = EmailOf("Rob Reset") });
+        ResetThroughLink(Regex.Matches(ApiPrinted, @"http\S+reset-password\?token=\w+").Last().Value, "N3wSecret!2");
+        Answer("Your password has been reset successfully!");
         See("[Rate] | Profile");
 
         // The link is spent.
