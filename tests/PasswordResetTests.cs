@@ -22,7 +22,7 @@ public class PasswordResetTests : AppTest
         Phone.Tap("Send Reset Link");
         See("Check your email!");
 
-        var link = Regex.Match(ApiPrinted, @"http\S+reset-password\?token=\w+").Value;
+        var link = LatestLink();
         ResetThroughLink(link, "N3wSecret!");
         Answer("Your password has been reset successfully!");
         See("Don't have an account?");
@@ -36,7 +36,7 @@ public class PasswordResetTests : AppTest
 
         // Opened while signed in, the link pushes the form onto the current tab.
         await Http.PostAsJsonAsync("auth/forgot-password", new { Email = EmailOf("Rob Reset") });
-        ResetThroughLink(Regex.Matches(ApiPrinted, @"http\S+reset-password\?token=\w+").Last().Value, "N3wSecret!2");
+        ResetThroughLink(LatestLink(), "N3wSecret!2");
         Answer("Your password has been reset successfully!");
         See("[Rate] | Profile");
 
@@ -46,6 +46,11 @@ public class PasswordResetTests : AppTest
         ResetThroughLink(link, "Other0ne!");
         Answer("The link may have expired");
     }
+
+    /// <summary>
+    /// The last reset link the API printed in place of an e-mail.
+    /// </summary>
+    private string LatestLink() => Regex.Matches(ApiPrinted, @"http\S+reset-password\?token=\w+").Last().Value;
 
     private void ResetThroughLink(string link, string password)
     {
