@@ -8,7 +8,7 @@ namespace Tests;
 public class ApiFailureTests : AppTest
 {
     [Fact]
-    public async Task AFailedMarkAsReadLeavesTheEntryUnreadWithoutDialog()
+    public async Task AFailedMarkAsReadLeavesTheEntryUnreadAndSaysSo()
     {
         var (meId, _) = await UserAsync("Una Unread");
         Store.Notify(meId, "admin", "Gone soon", "Hello");
@@ -18,9 +18,19 @@ public class ApiFailureTests : AppTest
         See("Gone soon");
         Store.Notifications.Clear();
         Phone.Tap("Gone soon");
-        Thread.Sleep(1000);
-        Assert.Null(Phone.Dialog);
+        Answer("Failed to open notification");
         See("Gone soon");
+    }
+
+    [Fact]
+    public async Task AnUnreachableServerOnTheRatePageShowsTheConnectionErrorNotTheEndOfTheList()
+    {
+        await UserAsync("Rob Refresh");
+        LogInAlone("Rob Refresh");
+        await Api.StopAsync();
+        Phone.Tap("Refresh");
+        Answer("Failed to load profile");
+        See("Error loading profile");
     }
 
     [Fact]

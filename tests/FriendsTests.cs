@@ -44,6 +44,7 @@ public class FriendsTests : AppTest
         See("Nora Nobody\n30 years old, Female\n(Send Request)");
         Phone.Tap("Send Request");
         Assert.True(SpinUntil(() => Store.FriendRequests.Any(r => r.SenderId == meId && r.ReceiverId == noraId)));
+        See("Search for friends");
         Phone.Type("SearchBar", "nora");
         See("Nora Nobody\n30 years old, Female\n(Request Sent)");
         Phone.Tap("Nora Nobody");
@@ -66,7 +67,7 @@ public class FriendsTests : AppTest
     }
 
     [Fact]
-    public async Task SearchHintsCountCharactersAndButtonsFollowTheRelationship()
+    public async Task SearchHintsCountCharactersAndButtonsFollowAndActOnTheRelationship()
     {
         var (meId, meToken) = await UserAsync("Sol Searcher");
         var (friendId, friendToken) = await UserAsync("Sam Friend");
@@ -74,7 +75,7 @@ public class FriendsTests : AppTest
         await AsAsync(friendToken, HttpMethod.Put, $"friendrequest/{Store.FriendRequests.Single().Id}", new { status = true });
         var (sentId, _) = await UserAsync("Sam Sent");
         await AsAsync(meToken, HttpMethod.Post, "friendrequest", new { receiverId = sentId });
-        var (_, askerToken) = await UserAsync("Sam Asker");
+        var (askerId, askerToken) = await UserAsync("Sam Asker");
         await AsAsync(askerToken, HttpMethod.Post, "friendrequest", new { receiverId = meId });
         await UserAsync("Sam Stranger");
 
@@ -98,6 +99,24 @@ public class FriendsTests : AppTest
         See("Sam Stranger\n30 years old, Female\n(Send Request)");
         Phone.Type("SearchBar", "");
         See("Enter at least 3 characters to search");
+
+        Phone.Type("SearchBar", "sam");
+        See("(Already Friends)");
+        Phone.Tap("Already Friends");
+        Answer("You are already friends!");
+        Phone.Tap("Respond to Request");
+        Assert.True(SpinUntil(() => Store.AreFriends(meId, askerId)));
+        See("Search for friends");
+        Phone.Type("SearchBar", "sam");
+        See("Sam Asker\n30 years old, Female\n(Already Friends)");
+        Phone.Tap("Request Sent");
+        Assert.True(SpinUntil(() => !Store.FriendRequests.Any(r => r.ReceiverId == sentId)));
+        Assert.Equal(2, Store.FriendRequests.Count);
+
+        Store.Tokens.Clear();
+        Phone.Type("SearchBar", "stranger");
+        See("Search failed. Please try again.");
+        NotSee("Searching users...");
     }
 
     private static bool SpinUntil(Func<bool> condition) => SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10));

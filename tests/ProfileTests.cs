@@ -29,8 +29,15 @@ public class ProfileTests : AppTest
 
         Phone.Tap("Edit Profile");
         Phone.Type("BioEditor", "Not kept");
+        Phone.Pick("RacePicker", "Mixed");
+        Phone.Pick("StatePicker", "Texas");
         Phone.Tap("Cancel");
         See("[BioEditor] Loves hiking");
+        Phone.Tap("Edit Profile");
+        Phone.Type("PhoneNumberEntry", "+15559876");
+        Phone.Tap("Save Changes");
+        Answer("Profile updated successfully");
+        Assert.Equal(("Asian", "Ohio", "Columbus", "+15559876"), (user.Race, user.State, user.City, user.PhoneNumber));
 
         Phone.Tab("Rate");
         Phone.Tab("Profile");

@@ -1,3 +1,4 @@
+using Microsoft.Maui.Controls;
 using Xunit;
 
 namespace Tests;
@@ -54,9 +55,11 @@ public class RateTests : AppTest
             await AsAsync(token, HttpMethod.Post, "profile/me/photos", new { PhotoBase64 = $"data:image/png;base64,{data}", IsPrimary = false });
         }
 
+        Store.Users[0].Photos.ForEach(p => p.IsPrimary = false);
         await UserAsync("Vic Viewer");
         LogIn("Vic Viewer");
         See("Pia Photos");
+        Assert.False(SpinWait.SpinUntil(() => Phone.Read(p => p.FindByName<Image>("ProfileImage").Source) is FileImageSource, 2000));
         See("(›)");
         NotSee("(‹)");
         Phone.Tap("›");

@@ -717,16 +717,22 @@ namespace Cyrirel.Views
                 }
 
                 bool success = false;
-                // The endpoint is chosen by the current tab, not by the row's button text. The
-                // only row field that changes the call is RequestType on the requests tab.
+                // The endpoint is chosen by the current tab. On the find tab a friend only gets
+                // an alert and a pending request takes the requests tab's call.
                 switch (_currentView)
                 {
+                    case "find" when friend.IsFriend:
+                        await HideLoadingIndicator();
+                        await DisplayAlert("Info", "You are already friends!", "OK");
+                        return;
+
                     case "friends":
                         // Remove friend - use unfriend endpoint for friend user
                         success = await _apiService.DeleteAsync($"friendrequest/unfriend/{friend.Id}");
                         break;
 
                     case "requests":
+                    case "find" when friend.RequestType != null:
                         if (friend.RequestType == "received")
                         {
                             // Accept request
@@ -871,8 +877,8 @@ namespace Cyrirel.Views
 
         /// <summary>
         /// Every change of three or more characters issues a request. The overlay is shown directly
-        /// here rather than through ShowLoadingIndicator, and is hidden in the results block or the
-        /// catch.
+        /// here rather than through ShowLoadingIndicator, and is hidden in the results block, in the
+        /// branch for a null answer or in the catch.
         /// </summary>
         private async Task SearchUsers(string searchText)
         {
@@ -901,6 +907,14 @@ namespace Cyrirel.Views
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
+                        // Results for a query the user has since changed are dropped.
+                        if (SearchBar.Text?.Trim() != searchText)
+                        {
+                            LoadingOverlay.IsVisible = false;
+                            LoadingIndicator.IsRunning = false;
+                            return;
+                        }
+
                         _friends.Clear();
 
                         if (searchResults.Any())
@@ -921,6 +935,9 @@ namespace Cyrirel.Views
                                 }
                                 else if (user.HasPendingFriendRequest)
                                 {
+                                    // The action button answers or cancels this request as on the requests tab.
+                                    viewModel.RequestId = user.FriendRequestId ?? 0;
+                                    viewModel.RequestType = user.FriendRequestDirection;
                                     if (user.FriendRequestDirection == "sent")
                                     {
                                         viewModel.ActionButtonText = "Request Sent";
@@ -954,6 +971,16 @@ namespace Cyrirel.Views
                             EmptySubLabel.Text = "Try a different search term";
                         }
 
+                        LoadingOverlay.IsVisible = false;
+                        LoadingIndicator.IsRunning = false;
+                    });
+                }
+                else
+                {
+                    await Device.InvokeOnMainThreadAsync(() =>
+                    {
+                        SearchHelpLabel.Text = "Search failed. Please try again.";
+                        SearchHelpLabel.TextColor = Color.FromArgb("#FF6B6B");
                         LoadingOverlay.IsVisible = false;
                         LoadingIndicator.IsRunning = false;
                     });

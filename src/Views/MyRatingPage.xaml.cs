@@ -59,11 +59,13 @@ public partial class MyRatingPage : ContentPage
 
     private void UpdateUI(AverageRating ratings)
     {
-        // With no ratings only the placeholder is shown, and the score labels and bars keep
-        // whatever they held before, which is the XAML defaults on first load.
+        // With no ratings the placeholder is shown, the labels go back from the loading text to
+        // their XAML defaults, and the bars keep whatever they held before.
         if (ratings.TotalRatings == 0)
         {
             NoRatingsFrame.IsVisible = true;
+            TotalRatingsLabel.Text = "Based on 0 ratings";
+            OverallScoreLabel.Text = "0.0";
             return;
         }
 

@@ -53,6 +53,7 @@ public partial class MyRatingPageFlexible : ContentPage
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine($"Error loading categories: {ex.Message}");
+            await DisplayAlert("Error", "Failed to load rating categories", "OK");
         }
     }
 
@@ -425,7 +426,8 @@ public partial class MyRatingPageFlexible : ContentPage
         }
         
         // Generate insights based on self-awareness
-        if (matchingCategories >= _categories.Count * 0.6) // 60% or more categories match
+        // 60% or more of the categories that others have rated match
+        if (matchingCategories > 0 && matchingCategories >= (matchingCategories + selfHigherCategories + selfLowerCategories) * 0.6)
         {
             insights.Add("🎯 You have great self-awareness! Your self-perception aligns well with how others see you.");
         }

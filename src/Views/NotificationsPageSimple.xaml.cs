@@ -214,8 +214,7 @@ public partial class NotificationsPageSimple : ContentPage
             if (!notification.IsRead)
             {
                 // Marks read on the server first; the local flag and the reload happen only if the
-                // PUT does not throw, so a failed call leaves the entry unread and still shows no
-                // dialog.
+                // PUT does not throw, so a failed call leaves the entry unread and shows an error.
                 await _apiService.PutAsync($"notification/{notification.Id}/read", new { });
                 notification.IsRead = true;
                 // The reload rebuilds every frame from server data, so the tapped entry's new
@@ -229,7 +228,7 @@ public partial class NotificationsPageSimple : ContentPage
         }
         catch (Exception)
         {
-            // Handle silently
+            await DisplayAlert("Error", "Failed to open notification", "OK");
         }
     }
     

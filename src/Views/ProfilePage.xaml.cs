@@ -106,7 +106,7 @@ public partial class ProfilePage : ContentPage
             if (_currentUser != null)
             {
                 // Update UI on main thread
-                Device.BeginInvokeOnMainThread(async () =>
+                await Device.InvokeOnMainThreadAsync(async () =>
                 {
                     NameEntry.Text = _currentUser.Name;
                     EmailEntry.Text = _currentUser.Email;
@@ -439,6 +439,15 @@ public partial class ProfilePage : ContentPage
         TwitterEntry.Text = _originalSocialMedia.GetValueOrDefault("Twitter");
         LinkedInEntry.Text = _originalSocialMedia.GetValueOrDefault("LinkedIn");
         PhoneNumberEntry.Text = _originalSocialMedia.GetValueOrDefault("PhoneNumber");
+
+        // The pickers go back to the saved profile too, or a later save would store the cancelled
+        // choices. The state comes first, as its change replaces the city list.
+        YearPicker.SelectedItem = _currentUser?.YearOfBirth.ToString();
+        GenderPicker.SelectedItem = _currentUser?.Gender;
+        RacePicker.SelectedItem = _currentUser?.Race ?? "Prefer not to say";
+        GenderPreferencePicker.SelectedItem = _currentUser?.GenderPreference ?? "Everyone";
+        StatePicker.SelectedItem = _currentUser?.State;
+        CityPicker.SelectedItem = _currentUser?.City;
 
         // Toggle fields
         YearEntry.IsVisible = true;

@@ -299,6 +299,7 @@ public partial class ProfileViewPage : ContentPage
         }
         catch (Exception)
         {
+            await DisplayAlert("Error", "Failed to load ratings", "OK");
         }
     }
 

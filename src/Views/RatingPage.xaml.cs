@@ -62,13 +62,14 @@ namespace Cyrirel.Views
                 // Try to get next unrated profile
                 try
                 {
-                    // Any failure of this request counts as "no more profiles". The user then sees
-                    // the end-of-list message rather than the connection error.
+                    // A null answer means "no more profiles". A failed request drops the old
+                    // profile and goes on to the outer handler's connection error.
                     _currentProfile = await _apiService.GetAsync<Profile>("profile/next");
                 }
                 catch (Exception)
                 {
                     _currentProfile = null;
+                    throw;
                 }
 
                 // Update UI on main thread
@@ -139,10 +140,11 @@ namespace Cyrirel.Views
                                 ProfileImage.Source = _currentProfile.PhotoUrl;
                             }
                         }
-                        else
+                        else if (_currentPhotos.Count == 0)
                         {
-                            // Only a gender of "female", in any letter case, gets the female
-                            // avatar. Every other value, including null, gets the male one.
+                            // Without any photo, only a gender of "female", in any letter case,
+                            // gets the female avatar. Every other value, including null, gets the
+                            // male one.
                             var placeholder = _currentProfile.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
                             ProfileImage.Source = placeholder;
                         }
@@ -836,7 +838,7 @@ namespace Cyrirel.Views
             }
             catch (Exception)
             {
-                // Silently ignore
+                await DisplayAlert("Error", "Failed to load rating categories", "OK");
             }
         }
 

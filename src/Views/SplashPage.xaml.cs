@@ -77,11 +77,8 @@ namespace Cyrirel.Views
                     }
                     catch (HttpRequestException httpEx)
                     {
-                        // Request failed, clear the token
+                        // Request failed; the token is kept, so the next launch tries again
                         System.Diagnostics.Debug.WriteLine($"Token validation failed: {httpEx.Message}");
-                        // Only HTTP failures and cancellations clear the stored token; other
-                        // exceptions keep it, so the next launch tries again.
-                        SecureStorage.Remove("auth_token");
                         await NavigateToLogin();
                         return;
                     }
@@ -89,9 +86,8 @@ namespace Cyrirel.Views
                     {
                         // Network timeout
                         System.Diagnostics.Debug.WriteLine($"Network timeout during token validation: {tcEx.Message}");
-                        // HttpClient reports a timeout as TaskCanceledException, so a slow network
-                        // also clears the token here.
-                        SecureStorage.Remove("auth_token");
+                        // HttpClient reports a timeout as TaskCanceledException; the token is
+                        // kept as for any other failed request.
                         await NavigateToLogin();
                         return;
                     }
