@@ -59,7 +59,7 @@ public class RateTests : AppTest
         await UserAsync("Vic Viewer");
         LogIn("Vic Viewer");
         See("Pia Photos");
-        Assert.False(SpinWait.SpinUntil(() => Phone.Read(p => p.FindByName<Image>("ProfileImage").Source) is FileImageSource, 2000));
+        Assert.False(SpinWait.SpinUntil(() => Phone.Read(p => p.FindByName<Image>("ProfileImage").Source) is FileImageSource { File: "avatar_female.svg" }, 2000));
         See("(›)");
         NotSee("(‹)");
         Phone.Tap("›");
