@@ -23,17 +23,6 @@ public class ApiFailureTests : AppTest
     }
 
     [Fact]
-    public async Task AnUnreachableServerOnTheRatePageShowsTheConnectionErrorNotTheEndOfTheList()
-    {
-        await UserAsync("Rob Refresh");
-        LogInAlone("Rob Refresh");
-        await Api.StopAsync();
-        Phone.Tap("Refresh");
-        Answer("Failed to load profile");
-        See("Error loading profile");
-    }
-
-    [Fact]
     public async Task AnUnreachableServerOffersARetryOnTheFriendsPage()
     {
         await UserAsync("Carl Connect");

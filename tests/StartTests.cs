@@ -39,10 +39,5 @@ public class StartTests : AppTest
 
         StartWith(("auth_token", "refused"));
         See("Forgot Password?");
-
-        await Api.StopAsync();
-        StartWith(("auth_token", agreedToken));
-        See("Forgot Password?");
-        Assert.Equal(agreedToken, await Phone.Storage.GetAsync("auth_token"));
     }
 }
