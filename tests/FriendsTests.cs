@@ -112,6 +112,7 @@ public class FriendsTests : AppTest
         Phone.Tap("Request Sent");
         Assert.True(SpinUntil(() => !Store.FriendRequests.Any(r => r.ReceiverId == sentId)));
         Assert.Equal(2, Store.FriendRequests.Count);
+        See("Search for friends");
 
         Store.Tokens.Clear();
         Phone.Type("SearchBar", "stranger");
