@@ -30,8 +30,6 @@ public class ApiService
     public void SetAuthToken(string token) =>
         _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-    public bool HasAuthToken() => _httpClient.DefaultRequestHeaders.Authorization != null;
-
     public async Task<T?> GetAsync<T>(string endpoint) =>
         await ReadAsync<T>(await _httpClient.GetAsync(Resolve(endpoint)));
 

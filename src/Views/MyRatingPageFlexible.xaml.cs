@@ -443,7 +443,7 @@ public partial class MyRatingPageFlexible : ContentPage
         // Additional context based on mixed self-perception
         if (selfHigherCategories > 0 && selfLowerCategories > 0)
         {
-            insights.Add($"⚖️ You have mixed self-perception - confident in some areas, modest in others.");
+            insights.Add("⚖️ You have mixed self-perception - confident in some areas, modest in others.");
         }
 
         InsightsLabel.Text = insights.Count > 0 

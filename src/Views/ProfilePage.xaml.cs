@@ -171,8 +171,7 @@ public partial class ProfilePage : ContentPage
                     else
                     {
                         // Default avatar based on gender
-                        var defaultAvatar = _currentUser.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
-                        ProfileImage.Source = defaultAvatar;
+                        ProfileImage.Source = _currentUser.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
                     }
                 });
             }
@@ -219,14 +218,7 @@ public partial class ProfilePage : ContentPage
 
                 if (MediaPicker.IsCaptureSupported)
                 {
-                    try
-                    {
-                        photo = await MediaPicker.CapturePhotoAsync();
-                    }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    photo = await MediaPicker.CapturePhotoAsync();
                 }
                 else
                 {
@@ -508,8 +500,7 @@ public partial class ProfilePage : ContentPage
         catch (Exception)
         {
             // Fallback to default avatar based on gender
-            var defaultAvatar = _currentUser?.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
-            ProfileImage.Source = defaultAvatar;
+            ProfileImage.Source = _currentUser?.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
         }
     }
 
@@ -547,8 +538,7 @@ public partial class ProfilePage : ContentPage
                     // Fallback to default avatar
                     if (string.IsNullOrEmpty(photoUrl))
                     {
-                        var defaultAvatar = _currentUser?.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
-                        photoUrl = defaultAvatar;
+                        photoUrl = _currentUser?.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
                     }
 
                     var image = new Image

@@ -50,8 +50,7 @@ public partial class ProfileViewPage : ContentPage
         try
         {
             // Fetch profile data
-            var result = await _apiService.GetAsync<Profile>($"profile/{_userId}");
-            _profile = result;
+            _profile = await _apiService.GetAsync<Profile>($"profile/{_userId}");
             
             if (_profile != null)
             {

@@ -43,12 +43,10 @@ namespace Cyrirel.Views
             {
                 // Get auth token from SecureStorage and set it
                 var token = await SecureStorage.GetAsync("auth_token");
-                _apiService.HasAuthToken();
 
                 if (!string.IsNullOrEmpty(token))
                 {
                     _apiService.SetAuthToken(token);
-                    _apiService.HasAuthToken();
                 }
 
                 // Update UI on main thread to show loading state
@@ -145,8 +143,7 @@ namespace Cyrirel.Views
                             // Without any photo, only a gender of "female", in any letter case,
                             // gets the female avatar. Every other value, including null, gets the
                             // male one.
-                            var placeholder = _currentProfile.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
-                            ProfileImage.Source = placeholder;
+                            ProfileImage.Source = _currentProfile.Gender?.ToLower() == "female" ? "avatar_female.svg" : "avatar_male.svg";
                         }
 
                         UpdateFollowButton();
@@ -882,8 +879,7 @@ namespace Cyrirel.Views
         private void UseGenderPlaceholder()
         {
             var gender = _currentProfile?.Gender?.ToLower() ?? "unknown";
-            var placeholder = gender == "female" ? "avatar_female.svg" : "avatar_male.svg";
-            ProfileImage.Source = placeholder;
+            ProfileImage.Source = gender == "female" ? "avatar_female.svg" : "avatar_male.svg";
         }
 
         private async Task ReloadCurrentProfileImage()
@@ -1027,7 +1023,7 @@ namespace Cyrirel.Views
                     }
                 };
 
-                var valueLabel = ((Label)valueFrame.Content);
+                var valueLabel = (Label)valueFrame.Content;
                 _categoryValueLabels[category.Id] = valueLabel;
 
                 var emojiLabel = new Label
