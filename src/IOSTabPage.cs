@@ -463,8 +463,8 @@ namespace Cyrirel
             var element = parent as T;
             if (element != null)
             {
-                var ele = parent as Element;
-                if (ele != null && (ele.AutomationId == name || ele.StyleId == name))
+                var namedElement = parent as Element;
+                if (namedElement != null && (namedElement.AutomationId == name || namedElement.StyleId == name))
                 {
                     return element;
                 }

@@ -149,15 +149,15 @@ namespace Cyrirel.Views
                                 try
                                 {
                                     _logger.LogInfo("Attempting to create MainTabbedPage without DI", "LoginPage");
-                                    var services2 = Application.Current?.Handler?.MauiContext?.Services;
-                                    var notificationService = services2?.GetService<NotificationService>();
+                                    var fallbackServices = Application.Current?.Handler?.MauiContext?.Services;
+                                    var notificationService = fallbackServices?.GetService<NotificationService>();
                                     
                                     // Manual creation needs both the container and
                                     // NotificationService; if either is missing mainTabbedPage
                                     // stays null and the user is shown the DI error.
-                                    if (services2 != null && notificationService != null)
+                                    if (fallbackServices != null && notificationService != null)
                                     {
-                                        mainTabbedPage = new MainTabbedPage(services2, notificationService);
+                                        mainTabbedPage = new MainTabbedPage(fallbackServices, notificationService);
                                         _logger.LogInfo("MainTabbedPage created manually", "LoginPage");
                                     }
                                     else

@@ -206,7 +206,7 @@ public partial class MyRatingPageFlexible : ContentPage
         headerLayout.Add(scoreEmojiLabel);
 
         // Score badge - use app theme colors
-        var progressBar = new Frame
+        var scoreBadge = new Frame
         {
             BackgroundColor = Color.FromArgb(category.Color ?? "#4A5899"),
             CornerRadius = 12,
@@ -221,7 +221,7 @@ public partial class MyRatingPageFlexible : ContentPage
                 FontSize = 14
             }
         };
-        headerLayout.Add(progressBar);
+        headerLayout.Add(scoreBadge);
 
         stackLayout.Add(headerLayout);
 

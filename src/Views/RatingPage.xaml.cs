@@ -1061,7 +1061,7 @@ namespace Cyrirel.Views
                 Grid.SetColumnSpan(slider, 2);
 
                 // Labels under slider
-                var labelsLayout = new Label
+                var scaleLabel = new Label
                 {
                     Text = "Poor ← → Excellent",
                     HorizontalOptions = LayoutOptions.Center,
@@ -1069,12 +1069,12 @@ namespace Cyrirel.Views
                     FontSize = 12
                 };
 
-                Grid.SetRow(labelsLayout, 2);
-                Grid.SetColumnSpan(labelsLayout, 2);
+                Grid.SetRow(scaleLabel, 2);
+                Grid.SetColumnSpan(scaleLabel, 2);
 
                 categoryFrame.Add(headerLayout);
                 categoryFrame.Add(slider);
-                categoryFrame.Add(labelsLayout);
+                categoryFrame.Add(scaleLabel);
 
                 RatingCategoriesContainer.Add(categoryFrame);
             }
