@@ -977,26 +977,26 @@ namespace Cyrirel.Views
                 }
                 else
                 {
-                    await Device.InvokeOnMainThreadAsync(() =>
-                    {
-                        SearchHelpLabel.Text = "Search failed. Please try again.";
-                        SearchHelpLabel.TextColor = Color.FromArgb("#FF6B6B");
-                        LoadingOverlay.IsVisible = false;
-                        LoadingIndicator.IsRunning = false;
-                    });
+                    await ShowSearchFailed();
                 }
             }
             catch (Exception)
             {
-                await Device.InvokeOnMainThreadAsync(() =>
-                {
-                    SearchHelpLabel.Text = "Search failed. Please try again.";
-                    SearchHelpLabel.TextColor = Color.FromArgb("#FF6B6B");
-                    LoadingOverlay.IsVisible = false;
-                    LoadingIndicator.IsRunning = false;
-                });
+                await ShowSearchFailed();
             }
         }
+
+        /// <summary>
+        /// A failed search, thrown or answered with null, says so under the bar and hides the
+        /// overlay.
+        /// </summary>
+        private Task ShowSearchFailed() => Device.InvokeOnMainThreadAsync(() =>
+        {
+            SearchHelpLabel.Text = "Search failed. Please try again.";
+            SearchHelpLabel.TextColor = Color.FromArgb("#FF6B6B");
+            LoadingOverlay.IsVisible = false;
+            LoadingIndicator.IsRunning = false;
+        });
 
         /// <summary>
         /// Friends open the full profile page; anyone else gets an alert with age, gender and bio
